@@ -202,6 +202,9 @@ namespace YouTubeLibrary
 		public UploadCompleteEvent UploadCompletedHandler
 		{ get; set; }
 
+		public static IHttpClientFactory HttpClientFactory
+		{ get; set; } = new HttpClientFactory();
+
 		YouTubeService _Service;
 		const int _uploadID = 0;
 
@@ -261,6 +264,7 @@ namespace YouTubeLibrary
 						ClientId = oAuthClientId,
 						ClientSecret = oAuthClientSecret
 					},
+					HttpClientFactory = HttpClientFactory,
 					Scopes = new[] { YouTubeService.Scope.Youtube, "https://www.googleapis.com/auth/userinfo.email" }
 				});
 		}
@@ -361,6 +365,7 @@ namespace YouTubeLibrary
 
 				var initializer = new BaseClientService.Initializer();
 				initializer.HttpClientInitializer = _UserCredential;
+				initializer.HttpClientFactory = HttpClientFactory;
 				_Service = new YouTubeService(initializer);
 
 				return true;
