@@ -137,5 +137,19 @@ namespace Program.Tests
 			Assert.Equal(before + 1, Server.Videos.Count);
 			Assert.True(Server.Videos.Last().Bytes.Length < new FileInfo(file).Length);
 		}
+
+		[Fact]
+		public void LogsAFailedSignIn()
+		{
+			string path = YouTubeLogger.GetLogFullPath();
+			string before = File.Exists(path) ? File.ReadAllText(path) : "";
+
+			Assert.False(NewLib().AuthenticateUser("http://localhost?code=unknown"));
+
+			string added = File.ReadAllText(path).Substring(before.Length);
+			Assert.Contains("strAccessCode received" + Environment.NewLine, added);
+			Assert.Contains("Exception is TokenResponseException" + Environment.NewLine, added);
+			Assert.Contains("invalid_grant", added);
+		}
 	}
 }

@@ -594,6 +594,7 @@ namespace YouTubeLibrary
 
 		public static void Log(string strMessage)
 		{
+			File.AppendAllText(GetLogFullPath(), strMessage + Environment.NewLine);
 		}
 
 		public static void Log(AggregateException ex)
