@@ -104,12 +104,13 @@ namespace Stubs
 				try
 				{
 					Handle(context.Request, context.Response);
+					context.Response.Close();
 				}
-				catch (Exception e)
+				catch (Exception)
 				{
-					Answer(context.Response, 500, new JObject { ["error"] = e.Message });
+					// A request it cannot read, or one its client gave up, ends its connection.
+					context.Response.Abort();
 				}
-				context.Response.Close();
 			}
 		}
 
