@@ -70,7 +70,7 @@ namespace Stubs
 			{
 				return query["redirect_uri"] + "?error=invalid_client";
 			}
-			return query["redirect_uri"] + "?code=" + Issue(_codes);
+			return query["redirect_uri"] + "?code=" + Issue(_codes) + "&scope=" + Uri.EscapeDataString(query["scope"]);
 		}
 
 		public void Dispose()

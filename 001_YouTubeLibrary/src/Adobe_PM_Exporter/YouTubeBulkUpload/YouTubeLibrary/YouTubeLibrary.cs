@@ -306,7 +306,7 @@ namespace YouTubeLibrary
 			if( authCallbackQueryString.Contains("error") )
 				return false;
 			
-			string strAccessCode = authCallbackQueryString.Substring( authCallbackQueryString.IndexOf("?") + 6 );
+			string strAccessCode = authCallbackQueryString.Substring( authCallbackQueryString.IndexOf("?") + 6 ).Split('&')[0];
 			YouTubeLogger.Log("strAccessCode received");
 
 			try
