@@ -545,8 +545,7 @@ namespace YouTubeLibrary
             // https://developers.google.com/youtube/v3/docs/videoCategories/list
             VideoCategoriesResource.ListRequest clr = _Service.VideoCategories.List("snippet");
             clr.RegionCode = "US";
-            string localeToUseStr = String.Empty;
-            localeToUseStr = CultureInfo.CreateSpecificCulture(System.Threading.Thread.CurrentThread.CurrentUICulture.Name).Name;
+            string localeToUseStr = CultureInfo.CreateSpecificCulture(System.Threading.Thread.CurrentThread.CurrentUICulture.Name).Name;
             clr.Hl = localeToUseStr;
             VideoCategoryListResponse vlrcat = clr.Execute();
 
@@ -578,7 +577,7 @@ namespace YouTubeLibrary
 			{
 				if (UploadProgressHandler != null)
 				{
-					double dProgress = ((double)obj.BytesSent * 100.0 / (double)m_lBytesTotal);
+					double dProgress = obj.BytesSent * 100.0 / m_lBytesTotal;
 					UploadProgressHandler(dProgress);
 				}
 			}
