@@ -273,21 +273,21 @@ namespace YouTubeLibrary
 		{
 			// just get profile info so we can get username/email address
 			Task<HttpResponseMessage> t = _Service.HttpClient.GetAsync(@"https://www.googleapis.com/oauth2/v3/userinfo");
-			String strUploadResponse = t.Result.Content.ReadAsStringAsync().Result;
+			String strProfileResponse = t.Result.Content.ReadAsStringAsync().Result;
 
 			// if user has no username set on YouTube, then display email address
-			UserEMailJSonResponse uploadResponse = JsonConvert.DeserializeObject<UserEMailJSonResponse>(strUploadResponse);
+			UserEMailJSonResponse profileResponse = JsonConvert.DeserializeObject<UserEMailJSonResponse>(strProfileResponse);
 
-			return uploadResponse.email;
+			return profileResponse.email;
 		}
 
 		public bool IsUnlinkedAccount()
 		{
 			// just get profile info so we can check for an incomplete account
 			Task<HttpResponseMessage> t = _Service.HttpClient.GetAsync(@"https://gdata.youtube.com/feeds/api/users/default?v=2.1");
-			String strUploadResponse = t.Result.Content.ReadAsStringAsync().Result;
+			String strProfileResponse = t.Result.Content.ReadAsStringAsync().Result;
 
-			return (strUploadResponse.IndexOf("yt:incomplete") > -1);
+			return (strProfileResponse.IndexOf("yt:incomplete") > -1);
 		}
 
 		public string GetOAuthUrl( string callbackUrl )
